@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Text;
 using System.Runtime.InteropServices;
 
@@ -502,8 +503,27 @@ namespace obteren.e2kfdacl
 		{
 			get
 			{
-				return true;
+				// Compares the masks in the layout UpdateMasksFromRights writes; an absent entry
+				// reads as 0, as in UpdateRightsFromMasks.
+				int[]	masks				= GenerateMasksForRights();
+				bool	valid				= MaskAt(parentEntityColl.ParentDACL.effectiveAceList, maskPointers[0]) == masks[0]
+					&& MaskAt(parentEntityColl.ParentDACL.subcontainerAceList, maskPointers[2]) == masks[0]
+					&& MaskAt(parentEntityColl.ParentDACL.subitemAceList, maskPointers[4]) == masks[2];
+
+				// No deny entries are written for this SID, so none are compared.
+				if (sid != "S-1-1-0")
+					valid					= valid
+						&& MaskAt(parentEntityColl.ParentDACL.effectiveAceList, maskPointers[1]) == masks[1]
+						&& MaskAt(parentEntityColl.ParentDACL.subcontainerAceList, maskPointers[3]) == masks[1]
+						&& MaskAt(parentEntityColl.ParentDACL.subitemAceList, maskPointers[5]) == masks[3];
+				return valid;
 			}
+		}
+
+		//mask of the ACE at a mask pointer, 0 where there is none
+		private static int MaskAt(ArrayList aceList, int pointer)
+		{
+			return pointer > -1 ? ((ACE)aceList[pointer]).Mask : 0;
 		}
 
 		//method for converting folder rights to SD rights

@@ -92,7 +92,7 @@ return entity;
 		/// <summary>
 		/// This supports the entity insertion and ACL construction.  It populates the
 		/// Object and ContainerInheritor ACL object members of the parent DACL, 
-		/// inserting the entity ACE into the appropriate list (except for defaults, which are 
+		/// inserting the entity ACE into the appropriate list (except for users, which are 
 		/// handled right here).
 		/// </summary>
 		/// <param name="entity"></param>
@@ -105,8 +105,8 @@ return entity;
 			int index;
 			int[] maskPointerArr;
 
-			// Default comes first in tables with ACL type sort.
-			if (entity.Type == Entity.Types.Default)
+			// Users come first in tables with ACL type sort.
+			if (entity.Type == Entity.Types.User)
 			{
 				// Each list gets the false entry at 0 first and then the true entry at 0. Each
 				// list therefore starts with the true entry at 0 and the false entry at 1.
@@ -123,7 +123,7 @@ return entity;
 				this.ParentDACL.subitemAceList.Insert(0,
 					new ACE(entity.Sid, 0, entity.Type, entity.Name, true));
 				
-				//set the default maskPointers
+				//set the user maskPointers
 				maskPointerArr = new int[]{0,1,0,1,0,1};
 				// These are the positions of the entity's two entries in each of the three lists.
 				// For example, {0,1,0,1,0,1} means positions 0 and 1 in the effective,
@@ -327,34 +327,34 @@ return entity;
 					new ACE(entity.Sid, 0, entity.Type, entity.Name, true));
 			}
 			// Otherwise, if the SID is authenticated users, this is inserted
-			// after the default ACEs in all lists.
+			// after the user ACEs in all lists.
 			else if (entity.Sid == "S-1-5-7")
 			{
-				// Find the index of the last default ACE.
+				// Find the index of the last user ACE.
 				index = -1;
-				// This loop records the last Default entry, not the first, so the new pair follows
-				// all Default entries.
+				// This loop records the last User entry, not the first, so the new pair follows
+				// all User entries.
 				for (int i = 0;
 					i < this.ParentDACL.effectiveAceList.Count;
 					i++)
 				{
 					ACE tmpAce = (ACE)(
 						this.ParentDACL.effectiveAceList[i]);
-					if (tmpAce.Type == Entity.Types.Default)
+					if (tmpAce.Type == Entity.Types.User)
 						index = i;
 				}
 
-				// If we found some default ACEs, insert the AU ACEs after.
+				// If we found some user ACEs, insert the AU ACEs after.
 				if (index > 0)
 				{
 					// The false entry goes in first and the true entry is then inserted at the
-					// same index. The final order is Default entries, then true, then false.
+					// same index. The final order is User entries, then true, then false.
 					this.ParentDACL.effectiveAceList.Insert(index+1,
 						new ACE(entity.Sid, 0, entity.Type, entity.Name, false));
 					this.ParentDACL.effectiveAceList.Insert(index+1,
 						new ACE(entity.Sid, 0, entity.Type, entity.Name, true));
 				}
-				else // If we didn't find defaults some place weird, just
+				else // If we didn't find users some place weird, just
 					 // insert into the head of the list anyway.
 				{
 					// Inserting false and then true at 0 puts the pair at the head of the list in
@@ -374,7 +374,7 @@ return entity;
 				{
 					ACE tmpAce = (ACE)(
 						this.ParentDACL.subcontainerAceList[i]);
-					if (tmpAce.Type == Entity.Types.Default)
+					if (tmpAce.Type == Entity.Types.User)
 						index = i;
 				}
 
@@ -402,7 +402,7 @@ return entity;
 				{
 					ACE tmpAce = (ACE)(
 						this.ParentDACL.subitemAceList[i]);
-					if (tmpAce.Type == Entity.Types.Default)
+					if (tmpAce.Type == Entity.Types.User)
 						index = i;
 				}
 
