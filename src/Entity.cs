@@ -218,8 +218,6 @@ namespace obteren.e2kfdacl
                 if (maskPointers[5] > -1)
                     SubcontainerSD2			= ((ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[5]]).Mask;
 
-                // The first matching branch wins, so a mask pair listed twice is decided by the
-                // earlier branch.
                 if (EffectiveSD == 0x001200A9 && SubcontainerSD == 0x001200A9)
                     this.Role				= Roles.Reviewer;
                 else if(EffectiveSD == 0x001200AF && 
@@ -241,7 +239,7 @@ namespace obteren.e2kfdacl
                     SubcontainerSD == 0)
                     this.Role				= Roles.Contributor;
                 else if(EffectiveSD == 0x001200AB && 
-                    SubcontainerSD == 0x001200A9)
+                    SubcontainerSD == 0x001206A9)
                     this.Role				= Roles.Author;
                 else if(EffectiveSD == 0x001200A9 && 
                     SubcontainerSD == 0)

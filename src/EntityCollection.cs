@@ -54,8 +54,8 @@ namespace obteren.e2kfdacl
 			// ACEs.
 			if (entity.Type != Entity.Types.Unknown)
 			{
-				entities.Add(entity);
 				InsertAces(entity);
+				entities.Add(entity);
 // Every insert shifts positions in the ACE lists, so the mask pointers of all entities are
 // recomputed after each one.
 ParentDACL.UpdateMaskPointers();
@@ -81,9 +81,9 @@ ParentDACL.UpdateMaskPointers();
 				}
 }
 Entity entity = new Entity(objectSid);
-entities.Add(entity);
 InsertAces(entity);
-// Same order as Insert: the entity goes into the list, then its ACEs are placed, then the pointers
+entities.Add(entity);
+// Same order as Insert: the ACEs are placed, then the entity goes into the list, then the pointers
 // are refreshed.
 ParentDACL.UpdateMaskPointers();
 return entity;

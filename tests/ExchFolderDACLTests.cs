@@ -130,6 +130,14 @@ namespace obteren.e2kfdacl.Tests
 
 			Assert.Equal(Entity.Roles.Reviewer, bob.Role);
 			Assert.Equal(new[] { "allow " + Bob + " 1208a9", "deny " + Bob + " dc916" }, Aces(dacl, Lists[0]).Take(2));
+
+			// Author's pair: folder 1200ab, items 1206a9 (read, edit own, delete own).
+			string xml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "folder.xml"));
+			int item = xml.LastIndexOf(">1200a9<");
+			bob = Find(new ExchFolderDACL((xml.Substring(0, item) + ">1206a9<" + xml.Substring(item + 8)).Replace(">1200a9<", ">1200ab<")), Bob);
+			bob.RepairRole();
+			Assert.Equal(Entity.Roles.Author, bob.Role);
+			Assert.True(bob.MasksAreValid);
 		}
 
 		[Fact]
@@ -220,7 +228,7 @@ namespace obteren.e2kfdacl.Tests
 		}
 
 		[Fact]
-		public void AddingRefusesPresentUnknownAndDeletedAccounts()
+		public void AddingRefusesPresentUnknownDeletedAndUnplaceableAccounts()
 		{
 			ExchFolderDACL dacl = Load();
 			Assert.Contains("already present", Assert.Throws<Exception>(() => dacl.Entities.AddNewEntity(Alice)).Message);
@@ -228,6 +236,10 @@ namespace obteren.e2kfdacl.Tests
 				Assert.Throws<Exception>(() => dacl.Entities.AddNewEntity("S-1-5-21-1-2-3-4242")).Message);
 			Assert.Equal("Unsupported object type.",
 				Assert.Throws<Exception>(() => dacl.Entities.AddNewEntity("S-1-5-21-1-2-3-1998")).Message);
+			Assert.Contains("Undetermined entity type",
+				Assert.Throws<Exception>(() => dacl.Entities.AddNewEntity("S-1-5-18")).Message);
+			Assert.Contains("Undetermined entity type",
+				Assert.Throws<Exception>(() => dacl.Entities.AddNewEntity("S-1-5-18")).Message);
 			Assert.Equal(6, dacl.Entities.Count);
 		}
 	}
