@@ -204,45 +204,39 @@ namespace obteren.e2kfdacl
             try 
             {
                 int EffectiveSD				= 0;
-                int SubcontainerSD			= 0;
-                int EffectiveSD2			= 0;
-                int SubcontainerSD2			= 0;
+                int SubitemSD				= 0;
 
                 if (maskPointers[0] > -1)
                     EffectiveSD				= ((ACE)parentEntityColl.ParentDACL.effectiveAceList[maskPointers[0]]).Mask;
-                if (maskPointers[1] > -1)
-                    EffectiveSD2			= ((ACE)parentEntityColl.ParentDACL.effectiveAceList[maskPointers[1]]).Mask;
 
                 if (maskPointers[4] > -1)
-                    SubcontainerSD			= ((ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[4]]).Mask;
-                if (maskPointers[5] > -1)
-                    SubcontainerSD2			= ((ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[5]]).Mask;
+                    SubitemSD				= ((ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[4]]).Mask;
 
-                if (EffectiveSD == 0x001200A9 && SubcontainerSD == 0x001200A9)
+                if (EffectiveSD == 0x001200A9 && SubitemSD == 0x001200A9)
                     this.Role				= Roles.Reviewer;
                 else if(EffectiveSD == 0x001200AF && 
-                    SubcontainerSD == 0x001F07BF)
+                    SubitemSD == 0x001F07BF)
                     this.Role				= Roles.PublishingEditor;
                 else if(EffectiveSD == 0x001200AF && 
-                    SubcontainerSD == 0x001200A9)
+                    SubitemSD == 0x001200A9)
                     this.Role				= Roles.PublishingAuthor;
                 else if(EffectiveSD == 0x001F07BF && 
-                    SubcontainerSD == 0x001F07BF)
+                    SubitemSD == 0x001F07BF)
                     this.Role				= Roles.Owner;
                 else if(EffectiveSD == 0x001200AB && 
-                    SubcontainerSD == 0x001200A9)
+                    SubitemSD == 0x001200A9)
                     this.Role               = Roles.NonEditingAuthor;
                 else if(EffectiveSD == 0x001200AB && 
-                    SubcontainerSD == 0x001F07BF)
+                    SubitemSD == 0x001F07BF)
                     this.Role				= Roles.Editor;
                 else if(EffectiveSD == 0x001200AB && 
-                    SubcontainerSD == 0)
+                    SubitemSD == 0)
                     this.Role				= Roles.Contributor;
                 else if(EffectiveSD == 0x001200AB && 
-                    SubcontainerSD == 0x001206A9)
+                    SubitemSD == 0x001206A9)
                     this.Role				= Roles.Author;
                 else if(EffectiveSD == 0x001200A9 && 
-                    SubcontainerSD == 0)
+                    SubitemSD == 0)
                     this.Role				= Roles.FolderVisible;
 
             }
@@ -259,25 +253,19 @@ namespace obteren.e2kfdacl
 			// Reads the current allow masks through maskPointers and turns set bits into rights
 			// flags. It only ever sets flags to true and never clears one.
 			int EffectiveSD				= 0;
-			int SubcontainerSD			= 0;
-			int EffectiveSD2			= 0;
-			int SubcontainerSD2			= 0;
+			int SubitemSD				= 0;
 
 			if (maskPointers[0] > -1)
 				EffectiveSD				= ((ACE)parentEntityColl.ParentDACL.effectiveAceList[maskPointers[0]]).Mask;
-			if (maskPointers[1] > -1)
-				EffectiveSD2			= ((ACE)parentEntityColl.ParentDACL.effectiveAceList[maskPointers[1]]).Mask;
 
 			if (maskPointers[4] > -1)
-				SubcontainerSD			= ((ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[4]]).Mask;
-			if (maskPointers[5] > -1)
-				SubcontainerSD2			= ((ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[5]]).Mask;
+				SubitemSD				= ((ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[4]]).Mask;
 
 			//find the rights
 			if ((EffectiveSD & Constants.fsdrightCreateItem) == Constants.fsdrightCreateItem)
 				rights[0]				= true;
 			// Read items comes from the item mask, not the folder mask.
-			if ((SubcontainerSD & Constants.fsdrightReadProperty) == Constants.fsdrightReadProperty)
+			if ((SubitemSD & Constants.fsdrightReadProperty) == Constants.fsdrightReadProperty)
 				rights[1]				= true;
 			if ((EffectiveSD & Constants.fsdrightCreateContainer) == Constants.fsdrightCreateContainer)
 				rights[2]				= true;
@@ -290,20 +278,20 @@ namespace obteren.e2kfdacl
 				rights[5]				= true;
 			// Edit all implies edit own, so both flags are set; a mask with only the own-item bit
 			// sets edit own alone.
-			if ((SubcontainerSD & Constants.fsdrightWriteProperty) == Constants.fsdrightWriteProperty)
+			if ((SubitemSD & Constants.fsdrightWriteProperty) == Constants.fsdrightWriteProperty)
 			{
 				rights[6]				= true; 
 				rights[7]				= true;
 			}
-			else if ((SubcontainerSD & Constants.fsdrightWriteOwnProperty) == Constants.fsdrightWriteOwnProperty)
+			else if ((SubitemSD & Constants.fsdrightWriteOwnProperty) == Constants.fsdrightWriteOwnProperty)
 				rights[7]				= true;
 			// Same pairing for delete: a delete-any mask implies delete own.
-			if ((SubcontainerSD & Constants.fsdrightDelete) == Constants.fsdrightDelete)
+			if ((SubitemSD & Constants.fsdrightDelete) == Constants.fsdrightDelete)
 			{
 				rights[8]				= true;
 				rights[9]				= true;
 			}
-            else if ((SubcontainerSD & Constants.fsdrightDeleteOwnItem) == Constants.fsdrightDeleteOwnItem)
+            else if ((SubitemSD & Constants.fsdrightDeleteOwnItem) == Constants.fsdrightDeleteOwnItem)
 				rights[9]				= true;
 
             // Read items or folder owner implies the folder is visible.
