@@ -379,8 +379,8 @@ namespace obteren.e2kfdacl
 			int[]	masks				= GenerateMasksForRights();
 			int		maskFoldersAllow	= masks[0];
 			int		maskFoldersDeny		= masks[1];
-			int		maskSubfolderAllow	= masks[2];
-			int		maskSubfolderDeny	= masks[3];
+			int		maskItemsAllow		= masks[2];
+			int		maskItemsDeny		= masks[3];
 
 			//update the ACE's
 			//effective folder ACE allow
@@ -404,8 +404,8 @@ namespace obteren.e2kfdacl
 			aceSubcontainerA.Mask			= maskFoldersAllow;
 
 			aceItemA						= (ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[4]];
-			// The item entry takes the item (subfolder) mask instead.
-			aceItemA.Mask					= maskSubfolderAllow;
+			// The item entry takes the item mask instead.
+			aceItemA.Mask					= maskItemsAllow;
 
 			// For this SID only the allow entries get masks; the deny entries are left untouched.
 			if((sid != "S-1-1-0"))
@@ -417,7 +417,7 @@ namespace obteren.e2kfdacl
 				aceSubcontainerD.Mask			= maskFoldersDeny;
 
 				aceItemD                        = (ACE)parentEntityColl.ParentDACL.subitemAceList[maskPointers[5]];
-				aceItemD.Mask					= maskSubfolderDeny;
+				aceItemD.Mask					= maskItemsDeny;
 			}
 
 		}
@@ -430,8 +430,8 @@ namespace obteren.e2kfdacl
 		{	
 			int				maskFoldersAllow		= 0;
 			int				maskFoldersDeny			= 0;
-			int				maskSubfolderAllow		= 0;
-			int				maskSubfolderDeny		= 0;
+			int				maskItemsAllow			= 0;
+			int				maskItemsDeny			= 0;
 			// All ten folder right bits together: 0x7FB (2043).
 			int				allRights				= Constants.frightsReadAny | Constants.frightsCreate |
 													  Constants.frightsEditOwned | Constants.frightsDeleteOwned |
@@ -445,7 +445,7 @@ namespace obteren.e2kfdacl
 			if(rights[1])
 			{
 				maskFoldersAllow					|= Constants.frightsReadAny;      
-				maskSubfolderAllow					|= Constants.frightsReadAny;    
+				maskItemsAllow						|= Constants.frightsReadAny;    
             }
 			if(rights[2])
 				maskFoldersAllow					|= Constants.frightsCreateSubfolder;    // folder create
@@ -457,28 +457,28 @@ namespace obteren.e2kfdacl
 				maskFoldersAllow					|= Constants.frightsVisible;            // folder visible
 
 			if(rights[6])                          
-				maskSubfolderAllow					|= Constants.frightsEditAny;            // item edit all 
+				maskItemsAllow						|= Constants.frightsEditAny;            // item edit all 
 			if(rights[7])
-				maskSubfolderAllow					|= Constants.frightsEditOwned;          // item edit own
+				maskItemsAllow						|= Constants.frightsEditOwned;          // item edit own
 
 			if(rights[8])		
-				maskSubfolderAllow					|= Constants.frightsDeleteAny;          // item delete all
+				maskItemsAllow						|= Constants.frightsDeleteAny;          // item delete all
 			if(rights[9])
-				maskSubfolderAllow					|= Constants.frightsDeleteOwned;        // item delete own
+				maskItemsAllow						|= Constants.frightsDeleteOwned;        // item delete own
 
 			//set deny masks for all allow rights we don't set
 			maskFoldersDeny							= allRights & ~maskFoldersAllow;
-			maskSubfolderDeny						= allRights & ~maskSubfolderAllow;
+			maskItemsDeny							= allRights & ~maskItemsAllow;
 
 			
-			//generate four masks for folder allow, folder deny, subfolder allow, subfolder deny
+			//generate four masks for folder allow, folder deny, item allow, item deny
 			int[]		masks					= new int[4];
-			// Continuing Reviewer: folder allow 1025 becomes 0x001200A9 | 0x800 = 0x001208A9, and
+			// For Reviewer: folder allow 1025 becomes 0x001200A9 | 0x800 = 0x001208A9, and
 			// item allow 1 becomes the same 0x001208A9.
 			masks[0]							= SDRightsFromRights(maskFoldersAllow, false);
 			masks[1]							= SDRightsFromRights(maskFoldersDeny, false);
-			masks[2]							= SDRightsFromRights(maskSubfolderAllow, true);
-			masks[3]							= SDRightsFromRights(maskSubfolderDeny, true);
+			masks[2]							= SDRightsFromRights(maskItemsAllow, true);
+			masks[3]							= SDRightsFromRights(maskItemsDeny, true);
 			return masks;
 		}
 
