@@ -590,8 +590,6 @@ namespace obteren.e2kfdacl
 			// throws, and Role stays unchanged.
 			set
 			{
-				Roles temp2				= Role;
-
 				switch(value.ToLower())
 				{
 					case "owner": Role		= Roles.Owner; break;

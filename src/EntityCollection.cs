@@ -103,7 +103,6 @@ return entity;
 
 			//Temporary variables
 			int index;
-			int[] maskPointerArr;
 
 			// Users come first in tables with ACL type sort.
 			if (entity.Type == Entity.Types.User)
@@ -124,11 +123,10 @@ return entity;
 					new ACE(entity.Sid, 0, entity.Type, entity.Name, true));
 				
 				//set the user maskPointers
-				maskPointerArr = new int[]{0,1,0,1,0,1};
 				// These are the positions of the entity's two entries in each of the three lists.
 				// For example, {0,1,0,1,0,1} means positions 0 and 1 in the effective,
 				// subcontainer and subitem lists.
-				entity.maskPointers = maskPointerArr;
+				entity.maskPointers = new int[]{0,1,0,1,0,1};
 			}
 			else if (entity.Type == Entity.Types.Group || entity.Type == Entity.Types.Alias)
 			{
@@ -482,7 +480,7 @@ return entity;
 			{
 				// Reading this before MoveNext, while the position is still -1, throws from the
 				// ArrayList indexer.
-				return (Entity)this.entities[pos];
+				return this.entities[pos];
 			}
 		}
 
