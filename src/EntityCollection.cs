@@ -324,7 +324,7 @@ return entity;
 				this.ParentDACL.subitemAceList.Add(
 					new ACE(entity.Sid, 0, entity.Type, entity.Name, true));
 			}
-			// Otherwise, if the SID is authenticated users, this is inserted
+			// Otherwise, if the SID is Anonymous, this is inserted
 			// after the user ACEs in all lists.
 			else if (entity.Sid == "S-1-5-7")
 			{
@@ -342,7 +342,7 @@ return entity;
 						index = i;
 				}
 
-				// If we found some user ACEs, insert the AU ACEs after.
+				// If we found some user ACEs, insert the Anonymous ACEs after.
 				if (index > 0)
 				{
 					// The false entry goes in first and the true entry is then inserted at the
@@ -419,7 +419,7 @@ return entity;
 						new ACE(entity.Sid, 0, entity.Type, entity.Name, true));
 				}
 			}
-			// An wasn't a group, isn't EO, isn't AU, and SIDs should
+			// An wasn't a group, isn't EO, isn't Anonymous, and SIDs should
 			// be unique in the DACL - so this case should never talk to
 			// us.  I break it out separately to provide an error for
 			// debugging these routines if need be.  Or for future DACL
